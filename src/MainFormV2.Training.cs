@@ -52,9 +52,9 @@ namespace WaterRocketGroundStation
             {
                 var meta = new Dictionary<string, object> {
                     { "format", "nn_session_v1" }, { "name", s.Name }, { "status", "completed" },
-                    { "created", DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") }, { "packed", DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") },
+                    { "created", s.Created.ToString("yyyy-MM-ddTHH:mm:ss") }, { "packed", DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") },
                     { "dataset_count", Directory.Exists(NnSessionDataDir) ? Directory.GetFiles(NnSessionDataDir, "*.csv").Length : 0 } };
-                // UTF-8 is written without a BOM. Both timestamps use the pack time.
+                // UTF-8 is written without a BOM. "created" is the model's creation time, "packed" the pack time.
                 File.WriteAllText(NnSessionJson, new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(meta), new UTF8Encoding(false));
             }
             catch (Exception ex) { StationMessageBox.Show("打包失败：" + ex.Message, Text); return; }
@@ -216,6 +216,110 @@ namespace WaterRocketGroundStation
             nnSessionLabel.Text = "当前模型：" + nnCurrentSession.Name + "　|　数据集 " + cnt + " 组" + state;
         }
 
+        class NnSessionInfo
+        {
+            public string Name, Dir, State = "未训练", DatasetName = "", LogText = "";
+            public bool Packed, Collecting;
+            public int FramesWritten;
+            public double CollectHz = 20, Progress;
+            public List<string> InputSel = new List<string>(), OutputSel = new List<string>();
+            public List<KeyValuePair<string, double>> CustomConsts = new List<KeyValuePair<string, double>>();
+            public Process TrainProcess;
+            public DateTime Created = DateTime.Now;
+            // A running collection: its open CSV, its columns (inputs, then outputs) and the time of its last row.
+            public StreamWriter Writer;
+            public string DatasetFile;
+            public List<string> Columns;
+            public DateTime LastRow;
+            public override string ToString() { return Name + "　" + State; }
+        }
+
+        // One selectable CSV column: a telemetry field, param_<key> for a board parameter or
+        // const_<key> for a custom variable.
+        class NnTrainColumnItem
+        {
+            public string Name, Text;
+            public override string ToString() { return Text; }
+        }
+
+        readonly List<NnSessionInfo> nnSessions = new List<NnSessionInfo>();
+        NnSessionInfo nnCurrentSession;
+        bool nnRestoringConfig;
+        readonly List<KeyValuePair<string, double>> nnCollectConsts = new List<KeyValuePair<string, double>>();
+        Label nnSessionLabel, nnStatus, nnCollectDetectLabel, nnDatasetSummary, nnCurrentLibraryPath, nnSharedLibraryPath;
+        StationListBox nnSessionList, nnDatasetList, nnSharedDatasetList;
+        StationCheckedListBox nnInputList, nnOutputList;
+        TextBox nnDatasetNameBox;
+        NumericUpDown nnHzBox;
+        Button nnCollectButton, nnAddInputConst, nnDelInputConst, nnRefreshList, nnRefreshParams,
+            nnDeleteDataset, nnImportCsv, nnShareDataset, nnExportDataset;
+        FlowLayoutPanel nnDatasetActions;
+        ThemedTabControl nnDatasetLibraryTabs;
+        // The training tab's controls: that tab is not part of this program, so they stay null.
+        TextBox nnTrainOutput;
+        Button nnTrainButton, nnInterruptButton;
+        ProgressBar nnProgressBar;
+
+        // The training and inference tabs are not part of this program: these refreshers have no
+        // body, and C# drops their calls.
+        partial void NnRefreshTrainSummary();
+        partial void NnRefreshTrainSets();
+        partial void NnPopulateTrainColumns();
+        partial void NnRefreshModels();
+
+        // Models live in NnRootDir/models/<name>/, their datasets in its data/*.csv.
+        static string NnRootDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "nn");
+        string NnSessionDataDir { get { return nnCurrentSession == null ? null : Path.Combine(nnCurrentSession.Dir, "data"); } }
+        string NnSessionJson { get { return Path.Combine(nnCurrentSession.Dir, "session.json"); } }
+        string NnSharedDatasetDir { get { return Path.Combine(NnRootDir, "shared"); } }
+
+        void NnNewSession(object sender, EventArgs e)
+        {
+            var answer = NnAskTexts("新开模型", "新开模型", new[] { "输入模型名" }, new[] { "模型_" + DateTime.Now.ToString("MMdd_HHmmss") });
+            if (answer == null) return;
+            string n = answer[0];
+            if (n.Length == 0 || n.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+            { ShowLargeMessage("输入模型名", "请输入有效的模型名。不能包含文件名禁止的字符。"); return; }
+            string dir = Path.Combine(NnRootDir, "models", n);
+            if (Directory.Exists(dir)) { StationMessageBox.Show("已存在同名模型：" + n, Text); return; }
+            try { Directory.CreateDirectory(Path.Combine(dir, "data")); }
+            catch (Exception ex) { StationMessageBox.Show("新开模型失败：" + ex.Message, Text); return; }
+            var s = new NnSessionInfo { Name = n, Dir = dir };
+            nnSessions.Add(s);
+            NnSelectSession(s);
+            NnRefreshSessions();
+        }
+
+        // The dialogs of 新开模型 and of a custom variable: one labelled box for each prompt, then
+        // OK and cancel. Returns the trimmed texts, or null on cancel.
+        string[] NnAskTexts(string title, string okText, string[] prompts, string[] values)
+        {
+            using (var ask = new StationForm())
+            {
+                ask.Text = title;
+                ask.ClientSize = new Size(460, 92 + 68 * prompts.Length);
+                ask.StartPosition = FormStartPosition.CenterParent;
+                ask.FormBorderStyle = FormBorderStyle.FixedDialog;
+                ask.MaximizeBox = ask.MinimizeBox = false;
+                var boxes = new TextBox[prompts.Length];
+                for (int i = 0; i < prompts.Length; i++)
+                {
+                    var prompt = new Label { Text = prompts[i], Bounds = new Rectangle(20, 16 + 68 * i, 420, 26), Font = new Font("Microsoft YaHei UI", 12F) };
+                    boxes[i] = new TextBox { Text = values[i], Bounds = new Rectangle(20, 50 + 68 * i, 420, 32), Font = prompt.Font };
+                    ask.Controls.Add(prompt);
+                    ask.Controls.Add(boxes[i]);
+                }
+                int buttonY = ask.ClientSize.Height - 56;
+                var ok = new Button { Text = okText, Bounds = new Rectangle(220, buttonY, 106, 38), DialogResult = DialogResult.OK };
+                var cancel = new Button { Text = "取消", Bounds = new Rectangle(336, buttonY, 104, 38), DialogResult = DialogResult.Cancel };
+                ask.Controls.AddRange(new Control[] { ok, cancel });
+                ask.AcceptButton = ok;
+                ask.CancelButton = cancel;
+                ApplyThemeToControl(ask, lightThemeActive);
+                return ask.ShowDialog(this) == DialogResult.OK ? boxes.Select(b => b.Text.Trim()).ToArray() : null;
+            }
+        }
+
         //-------------------------
         // Tab 1: data collection
         //-------------------------
@@ -223,8 +327,9 @@ namespace WaterRocketGroundStation
         {
             nnInputList = new StationCheckedListBox { CheckOnClick = true, HorizontalScrollbar = true, Font = new Font("Microsoft YaHei UI", 12F) };
             nnOutputList = new StationCheckedListBox { CheckOnClick = true, HorizontalScrollbar = true, Font = new Font("Microsoft YaHei UI", 12F) };
-            nnInputList.ItemCheck += (s, e) => { NnSaveCollectConfig(); };
-            nnOutputList.ItemCheck += (s, e) => { NnSaveCollectConfig(); };
+            // ItemCheck is raised before the check changes, so the save runs after the event.
+            nnInputList.ItemCheck += (s, e) => { if (!nnRestoringConfig) BeginInvoke((MethodInvoker)NnSaveCollectConfig); };
+            nnOutputList.ItemCheck += (s, e) => { if (!nnRestoringConfig) BeginInvoke((MethodInvoker)NnSaveCollectConfig); };
             NnRefreshInputList();
             nnDatasetNameBox = new TextBox { Text = "", Font = new Font("Microsoft YaHei UI", 12F) };
             nnDatasetNameBox.TextChanged += (s, e) => { NnSaveCollectConfig(); };
@@ -503,6 +608,209 @@ namespace WaterRocketGroundStation
             // Runs once immediately so the controls have bounds before the page is first resized.
             layout();
             NnRefreshDatasetList();
+        }
+
+        // Inputs: telemetry fields of the last frame, then board parameters, then custom variables.
+        // Outputs: telemetry fields. Items that remain keep their checks.
+        void NnRefreshInputList()
+        {
+            if (nnInputList == null) return;
+            void Fill(CheckedListBox list, IEnumerable<NnTrainColumnItem> items)
+            {
+                var keep = list.CheckedItems.Cast<NnTrainColumnItem>().Select(i => i.Name).ToList();
+                list.Items.Clear();
+                foreach (var item in items) list.Items.Add(item, keep.Contains(item.Name));
+            }
+            var fields = telemetry.Keys.Select(k => new NnTrainColumnItem { Name = k, Text = "遥测 " + k }).ToList();
+            Fill(nnInputList, fields
+                .Concat(boardParams.Select(kv => new NnTrainColumnItem { Name = "param_" + kv.Key, Text = "板卡参数 " + kv.Key + " = " + kv.Value }))
+                .Concat(nnCollectConsts.Select(kv => new NnTrainColumnItem { Name = "const_" + kv.Key, Text = "自定义 " + kv.Key + " = " + kv.Value })));
+            Fill(nnOutputList, fields);
+            if (nnCollectDetectLabel != null)
+                nnCollectDetectLabel.Text = telemetry.Count == 0 ? "尚未收到遥测帧，请确认链路已连接。"
+                    : "已检测到 " + telemetry.Count + " 个遥测字段、" + boardParams.Count + " 个板卡参数。";
+        }
+
+        bool NnAskCustomValue(out string name, out double value)
+        {
+            name = null;
+            value = 0;
+            var answer = NnAskTexts("添加自定义变量", "添加", new[] { "变量名", "数值" }, new[] { "", "" });
+            if (answer == null) return false;
+            if (answer[0].Length == 0 || !double.TryParse(answer[1], System.Globalization.NumberStyles.Float,
+                System.Globalization.CultureInfo.InvariantCulture, out value))
+            { ShowLargeMessage("添加自定义变量", "请输入变量名和有效的数值。"); return false; }
+            name = answer[0];
+            return true;
+        }
+
+        void NnStartCollection(object sender, EventArgs e)
+        {
+            var s = nnCurrentSession;
+            if (s != null && s.Collecting) { NnStopSessionCollection(s, false); return; }
+            if (s == null) { StationMessageBox.Show("请先点击“新开模型”。", Text); return; }
+            if (s.InputSel.Count == 0 || s.OutputSel.Count == 0)
+            { StationMessageBox.Show("请至少勾选一个输入参数和一个输出字段。", Text); return; }
+            string n = nnDatasetNameBox.Text.Trim();
+            if (n.Length == 0) n = "数据集_" + DateTime.Now.ToString("MMdd_HHmmss");
+            if (n.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+            { ShowLargeMessage("数据集名称", "请输入有效的数据集名称。不能包含文件名禁止的字符。"); return; }
+            string file = Path.Combine(NnSessionDataDir, n + ".csv");
+            if (File.Exists(file)) { StationMessageBox.Show("该数据集已存在：" + n + "，请换一个名称。", Text); return; }
+            var columns = s.InputSel.Concat(s.OutputSel).ToList();
+            try
+            {
+                Directory.CreateDirectory(NnSessionDataDir);
+                s.Writer = new StreamWriter(file, false, new UTF8Encoding(false));
+                s.Writer.WriteLine(string.Join(",", columns));
+            }
+            catch (Exception ex) { StationMessageBox.Show("无法创建数据集：" + ex.Message, Text); return; }
+            s.Columns = columns;
+            s.DatasetFile = n + ".csv";
+            s.FramesWritten = 0;
+            s.LastRow = DateTime.MinValue;
+            s.Collecting = true;
+            NnSelectSession(s);
+        }
+
+        // Called for every telemetry frame: one row for each collecting model, at most one per 1/Hz s.
+        void NnCollectFrame()
+        {
+            var now = DateTime.Now;
+            foreach (var s in nnSessions)
+            {
+                if (!s.Collecting || (now - s.LastRow).TotalSeconds < 1.0 / s.CollectHz) continue;
+                var row = s.Columns.Select(c =>
+                {
+                    double v;
+                    bool found = c.StartsWith("param_", StringComparison.Ordinal) ? boardParams.TryGetValue(c.Substring(6), out v)
+                        : c.StartsWith("const_", StringComparison.Ordinal) ? NnTryConst(s, c.Substring(6), out v)
+                        : telemetry.TryGetValue(c, out v);
+                    return found ? v.ToString("R", System.Globalization.CultureInfo.InvariantCulture) : "";
+                });
+                s.Writer.WriteLine(string.Join(",", row));
+                s.LastRow = now;
+                s.FramesWritten++;
+                if (s == nnCurrentSession && nnStatus != null) nnStatus.Text = "● 正在收集… 已写 " + s.FramesWritten + " 帧";
+            }
+        }
+
+        static bool NnTryConst(NnSessionInfo s, string key, out double value)
+        {
+            var found = s.CustomConsts.Where(kv => kv.Key == key).ToList();
+            value = found.Count > 0 ? found[0].Value : 0;
+            return found.Count > 0;
+        }
+
+        void NnStopSessionCollection(NnSessionInfo s, bool quiet)
+        {
+            s.Collecting = false;
+            if (s.Writer != null) { s.Writer.Dispose(); s.Writer = null; }
+            if (quiet) return;
+            ShowSuccessNotice("数据集已保存：" + s.Name + " / " + s.DatasetFile + "（" + s.FramesWritten + " 帧）");
+            NnSelectSession(nnCurrentSession);
+        }
+
+        void NnRefreshDatasetList()
+        {
+            if (nnDatasetList == null) return;
+            void Fill(ListBox list, string dir)
+            {
+                list.Items.Clear();
+                if (dir != null && Directory.Exists(dir))
+                    foreach (var f in Directory.GetFiles(dir, "*.csv").OrderBy(f => f)) list.Items.Add(Path.GetFileName(f));
+            }
+            Fill(nnDatasetList, NnSessionDataDir);
+            Fill(nnSharedDatasetList, NnSharedDatasetDir);
+            nnCurrentLibraryPath.Text = NnSessionDataDir ?? "尚未开始模型";
+            nnSharedLibraryPath.Text = NnSharedDatasetDir;
+            nnDatasetSummary.Text = "训练数据集库：当前模型 " + nnDatasetList.Items.Count + " 组，共享库 " + nnSharedDatasetList.Items.Count + " 组";
+            NnUpdateSessionLabel();
+            NnUpdateDatasetActions();
+        }
+
+        void NnUpdateDatasetActions()
+        {
+            if (nnDatasetLibraryTabs == null || nnShareDataset == null) return;
+            bool shared = nnDatasetLibraryTabs.SelectedIndex == 1;
+            // No two active selections: the list whose tab is not shown loses its selection.
+            var hidden = shared ? nnDatasetList : nnSharedDatasetList;
+            if (hidden.SelectedIndex >= 0) hidden.ClearSelected();
+            nnShareDataset.Enabled = !shared && nnDatasetList.SelectedIndex >= 0;
+            nnExportDataset.Enabled = nnDeleteDataset.Enabled = NnSelectedDatasetFile() != null;
+        }
+
+        // The dataset selected in the shown library, or null.
+        string NnSelectedDatasetFile()
+        {
+            bool shared = nnDatasetLibraryTabs.SelectedIndex == 1;
+            var list = shared ? nnSharedDatasetList : nnDatasetList;
+            return list.SelectedIndex < 0 ? null : Path.Combine(shared ? NnSharedDatasetDir : NnSessionDataDir, (string)list.SelectedItem);
+        }
+
+        void NnDeleteDataset(object sender, EventArgs e)
+        {
+            string file = NnSelectedDatasetFile();
+            if (file == null) { StationMessageBox.Show("请先选择要删除的数据集。", Text); return; }
+            if (StationMessageBox.Show("确定删除数据集 " + Path.GetFileName(file) + " ？（不可恢复）",
+                Text, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
+            try { File.Delete(file); }
+            catch (Exception ex) { StationMessageBox.Show("删除失败：" + ex.Message, Text); return; }
+            NnRefreshDatasetList();
+            ShowSuccessNotice("已删除数据集：" + Path.GetFileName(file));
+        }
+
+        void NnShareSelectedDataset(object sender, EventArgs e)
+        {
+            if (nnCurrentSession == null || nnDatasetList.SelectedIndex < 0)
+            { StationMessageBox.Show("请先在当前模型库中选择要发布的数据集。", Text); return; }
+            NnCopyToShared(new[] { Path.Combine(NnSessionDataDir, (string)nnDatasetList.SelectedItem) }, "已发布到共享库：");
+        }
+
+        void NnImportSharedCsv(object sender, EventArgs e)
+        {
+            using (var open = new OpenFileDialog { Title = "导入 CSV 到共享库", Filter = "CSV 文件 (*.csv)|*.csv", Multiselect = true })
+                if (open.ShowDialog(this) == DialogResult.OK) NnCopyToShared(open.FileNames, "已导入共享库：");
+        }
+
+        // Copies the files into the shared library; a name that already stands there is refused.
+        void NnCopyToShared(string[] files, string notice)
+        {
+            var copied = new List<string>();
+            foreach (var file in files)
+            {
+                string target = Path.Combine(NnSharedDatasetDir, Path.GetFileName(file));
+                if (File.Exists(target)) { StationMessageBox.Show("共享库中已有同名数据集：" + Path.GetFileName(file), Text); continue; }
+                try { Directory.CreateDirectory(NnSharedDatasetDir); File.Copy(file, target); copied.Add(Path.GetFileName(file)); }
+                catch (Exception ex) { StationMessageBox.Show("复制失败：" + ex.Message, Text); }
+            }
+            NnRefreshDatasetList();
+            if (copied.Count > 0) ShowSuccessNotice(notice + string.Join("、", copied));
+        }
+
+        void NnExportSelectedDataset(object sender, EventArgs e)
+        {
+            string file = NnSelectedDatasetFile();
+            if (file == null) { StationMessageBox.Show("请先选择要导出的数据集。", Text); return; }
+            using (var save = new SaveFileDialog { Title = "导出本地副本", Filter = "CSV 文件 (*.csv)|*.csv", FileName = Path.GetFileName(file) })
+            {
+                if (save.ShowDialog(this) != DialogResult.OK) return;
+                try { File.Copy(file, save.FileName, true); }
+                catch (Exception ex) { StationMessageBox.Show("导出失败：" + ex.Message, Text); return; }
+                ShowSuccessNotice("已导出本地副本：" + save.FileName);
+            }
+        }
+
+        void NnOpenDatasetDirectory(bool shared)
+        {
+            string dir = shared ? NnSharedDatasetDir : NnSessionDataDir;
+            if (dir == null) { StationMessageBox.Show("请先点击“新开模型”。", Text); return; }
+            try
+            {
+                Directory.CreateDirectory(dir);
+                Process.Start("explorer", "\"" + dir + "\"");
+            }
+            catch (Exception ex) { StationMessageBox.Show("无法打开目录：" + ex.Message, Text); }
         }
     }
 }
