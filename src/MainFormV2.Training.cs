@@ -191,7 +191,7 @@ namespace WaterRocketGroundStation
                 if (nnStatus != null)
                 {
                     if (col) { nnStatus.ForeColor = Color.Lime; nnStatus.Text = "● 正在收集… 已写 " + session.FramesWritten + " 帧"; }
-                    else nnStatus.ForeColor = Color.White;
+                    else { nnStatus.ForeColor = Color.White; nnStatus.Text = "未开始收集"; }
                 }
             }
         }

@@ -30,7 +30,7 @@ namespace WaterRocketGroundStation
             StartPosition = FormStartPosition.CenterScreen;
             nnSessionLabel = L("", 11F, Color.White);
             nnSessionLabel.AutoSize = false;
-            nnSessionList = new StationListBox { IntegralHeight = false, Font = new Font("Microsoft YaHei UI", 12F) };
+            nnSessionList = new StationListBox { HorizontalScrollbar = true, IntegralHeight = false, Font = new Font("Microsoft YaHei UI", 12F) };
             nnSessionList.SelectedIndexChanged += (s, e) =>
             {
                 var chosen = nnSessionList.SelectedItem as NnSessionInfo;

@@ -83,6 +83,7 @@ namespace WaterRocketGroundStation.Tests
                 st.Click("停止并保存");
                 Assert.Equal(2, File.ReadAllLines(Path.Combine(st.DataDir("m1"), "slow.csv")).Length);
                 Assert.Equal("开始收集", st.Get<Button>("nnCollectButton").Text);
+                Assert.Equal("未开始收集", st.Get<Label>("nnStatus").Text);
             }
         }
 
