@@ -697,9 +697,9 @@ namespace WaterRocketGroundStation
 
         static bool NnTryConst(NnSessionInfo s, string key, out double value)
         {
-            var found = s.CustomConsts.Where(kv => kv.Key == key).ToList();
-            value = found.Count > 0 ? found[0].Value : 0;
-            return found.Count > 0;
+            int i = s.CustomConsts.FindIndex(kv => kv.Key == key);
+            value = i >= 0 ? s.CustomConsts[i].Value : 0;
+            return i >= 0;
         }
 
         void NnStopSessionCollection(NnSessionInfo s, bool quiet)

@@ -14,7 +14,7 @@ namespace WaterRocketGroundStation
     {
         // The board sends its telemetry frames to this UDP port of this machine; tests may move it.
         static int TelemetryPort = 5005;
-        readonly Color bg = Color.FromArgb(24, 30, 38);
+        readonly Color bg = Background;
         // There is no theme switch in this program.
         readonly bool lightThemeActive = false;
         readonly Label noticeLine;
@@ -190,7 +190,7 @@ namespace WaterRocketGroundStation
             }
             else if (control is TextBoxBase || control is ListBox || control is UpDownBase)
             {
-                control.BackColor = light ? Color.White : Color.FromArgb(36, 44, 56);
+                control.BackColor = light ? Color.White : Field;
                 control.ForeColor = light ? Color.Black : Color.White;
             }
             else if (control is Button && ((Button)control).FlatStyle != FlatStyle.Flat)

@@ -6,9 +6,12 @@ namespace WaterRocketGroundStation
     // The station's own controls: the dark theme's colours, no behaviour of their own.
     public class StationForm : Form
     {
+        // The dark theme's window background and the background of its input fields and lists.
+        public static readonly Color Background = Color.FromArgb(24, 30, 38), Field = Color.FromArgb(36, 44, 56);
+
         public StationForm()
         {
-            BackColor = Color.FromArgb(24, 30, 38);
+            BackColor = Background;
             ForeColor = Color.White;
             Font = new Font("Microsoft YaHei UI", 10F);
         }
@@ -29,16 +32,16 @@ namespace WaterRocketGroundStation
 
     public class StationCheckedListBox : CheckedListBox
     {
-        public StationCheckedListBox() { BackColor = Color.FromArgb(36, 44, 56); ForeColor = Color.White; }
+        public StationCheckedListBox() { BackColor = StationForm.Field; ForeColor = Color.White; }
     }
 
     public class StationListBox : ListBox
     {
-        public StationListBox() { BackColor = Color.FromArgb(36, 44, 56); ForeColor = Color.White; }
+        public StationListBox() { BackColor = StationForm.Field; ForeColor = Color.White; }
     }
 
     public class ThemedTabControl : TabControl
     {
-        public ThemedTabControl() { BackColor = Color.FromArgb(24, 30, 38); }
+        public ThemedTabControl() { BackColor = StationForm.Background; }
     }
 }
