@@ -59,12 +59,13 @@ namespace WaterRocketGroundStation
             }
             catch (Exception ex) { StationMessageBox.Show("打包失败：" + ex.Message, Text); return; }
             s.Packed = true;
-            // Packing maps the state: 训练完成 becomes 已打包, 已中断 becomes 已打包（中断）, and any other state
-            // becomes 已打包（未训练）.
+            // Packing maps the state: 训练完成 becomes 已打包, 已中断 becomes 已打包（中断）, a packed state
+            // stays as it is, and any other state becomes 已打包（未训练）.
             if (s.State == "训练完成") s.State = "已打包";
             else if (s.State == "已中断") s.State = "已打包（中断）";
-            else s.State = "已打包（未训练）";
+            else if (!s.State.StartsWith("已打包", StringComparison.Ordinal)) s.State = "已打包（未训练）";
             NnRefreshSessions();
+            NnUpdateSessionLabel();
             NnRefreshModels();
             ShowSuccessNotice("模型已打包：" + s.Name + (hadModel ? "（含训练好的模型，可在“模型推理”中选择加载）" : "（无训练模型，仅有数据集）"));
         }

@@ -123,6 +123,8 @@ namespace WaterRocketGroundStation.Tests
                     Check(st, "nnOutputList", "alt");
                     st.Click("开始收集");
                 }
+                st.NewModel("m3");
+                Assert.Equal("未开始收集", st.Get<Label>("nnStatus").Text);
                 st.Send(string.Format(Frame, 7));
                 st.Form.Close();
                 foreach (var model in new[] { "m1", "m2" })

@@ -82,6 +82,9 @@ namespace WaterRocketGroundStation.Tests
                 st.Set(st.Current, "State", "训练完成");
                 st.Type("p1").Click("打包模型");
                 Assert.Equal("已打包", st.Of<string>(st.Current, "State"));
+                st.Type("p2").Click("打包模型");
+                Assert.Equal("p2　已打包", st.Get<ListBox>("nnSessionList").Items[0].ToString());
+                Assert.Equal("当前模型：p2　|　数据集 1 组　已打包", st.Get<Label>("nnSessionLabel").Text);
                 st.Set(st.Current, "State", "已中断");
                 st.Type("p1").Click("打包模型");
                 Assert.Equal("已打包（中断）", st.Of<string>(st.Current, "State"));
