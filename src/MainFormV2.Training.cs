@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using System.Text;
 using System.Linq;
 using System.Diagnostics;
+using System.Globalization;
 
 namespace WaterRocketGroundStation
 {
@@ -55,7 +56,7 @@ namespace WaterRocketGroundStation
                     { "created", s.Created.ToString("yyyy-MM-ddTHH:mm:ss") }, { "packed", DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") },
                     { "dataset_count", Directory.Exists(NnSessionDataDir) ? Directory.GetFiles(NnSessionDataDir, "*.csv").Length : 0 } };
                 // UTF-8 is written without a BOM. "created" is the model's creation time, "packed" the pack time.
-                File.WriteAllText(NnSessionJson, new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(meta), new UTF8Encoding(false));
+                File.WriteAllText(NnSessionJson, new JavaScriptSerializer().Serialize(meta), new UTF8Encoding(false));
             }
             catch (Exception ex) { StationMessageBox.Show("打包失败：" + ex.Message, Text); return; }
             s.Packed = true;
@@ -348,7 +349,7 @@ namespace WaterRocketGroundStation
                 if (nnCollectConsts.Any(k => k.Key == cn))
                 { StationMessageBox.Show("该自定义变量已存在：" + cn, Text); return; }
                 // 自定义变量作为“输入参数”添加，写入收集的输入数据
-                nnCollectConsts.Add(new System.Collections.Generic.KeyValuePair<string, double>(cn, cv));
+                nnCollectConsts.Add(new KeyValuePair<string, double>(cn, cv));
                 NnRefreshInputList();
                 NnSaveCollectConfig();
                 ShowSuccessNotice("已添加自定义变量：自定义 " + cn + " = " + cv + "（作为输入，随收集写入数据）");
@@ -356,7 +357,7 @@ namespace WaterRocketGroundStation
             SetButtonState(nnAddInputConst, "positive");
             nnDelInputConst = B("－ 删除选中自定义", (s, e) =>
             {
-                var toRemove = new System.Collections.Generic.List<string>();
+                var toRemove = new List<string>();
                 for (int i = 0; i < nnInputList.Items.Count; i++)
                     if (nnInputList.GetItemChecked(i))
                     {
@@ -638,8 +639,8 @@ namespace WaterRocketGroundStation
             value = 0;
             var answer = NnAskTexts("添加自定义变量", "添加", new[] { "变量名", "数值" }, new[] { "", "" });
             if (answer == null) return false;
-            if (answer[0].Length == 0 || !double.TryParse(answer[1], System.Globalization.NumberStyles.Float,
-                System.Globalization.CultureInfo.InvariantCulture, out value))
+            if (answer[0].Length == 0 || !double.TryParse(answer[1], NumberStyles.Float,
+                CultureInfo.InvariantCulture, out value))
             { ShowLargeMessage("添加自定义变量", "请输入变量名和有效的数值。"); return false; }
             name = answer[0];
             return true;
@@ -687,7 +688,7 @@ namespace WaterRocketGroundStation
                     bool found = c.StartsWith("param_", StringComparison.Ordinal) ? boardParams.TryGetValue(c.Substring(6), out v)
                         : c.StartsWith("const_", StringComparison.Ordinal) ? NnTryConst(s, c.Substring(6), out v)
                         : telemetry.TryGetValue(c, out v);
-                    return found ? v.ToString("R", System.Globalization.CultureInfo.InvariantCulture) : "";
+                    return found ? v.ToString("R", CultureInfo.InvariantCulture) : "";
                 });
                 s.Writer.WriteLine(string.Join(",", row));
                 s.LastRow = now;
