@@ -526,7 +526,7 @@ namespace WaterRocketGroundStation
                 // AutoScrollPosition reads back as negative offsets but must be assigned as
                 // positive ones, so the saved position is negated before it is restored in
                 // finally.
-                Point scroll = new Point(-savedScroll.X, -page.AutoScrollPosition.Y);
+                Point scroll = new Point(-savedScroll.X, -savedScroll.Y);
                 collectLayoutRunning = true;
                 page.SuspendLayout();
                 try
